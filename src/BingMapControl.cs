@@ -1024,7 +1024,7 @@ namespace Service.Mapping.Lib {
                     double viewport2 = Math.Floor(
                         containerSize/browserSize*scrollMax);
                     hScrollBar.LargeChange = (int) viewport2;
-                    double scrollMax2 = vScrollBar.Maximum - viewport2;
+                    double scrollMax2 = hScrollBar.Maximum - viewport2;
                     double newScrollPosition = Math.Floor(
                         relativeScrollPosition*scrollMax2);
                     hScrollBar.Value = (int) newScrollPosition;

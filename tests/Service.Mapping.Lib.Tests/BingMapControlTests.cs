@@ -54,6 +54,13 @@ namespace Service.Mapping.Lib.Tests
                 hScrollBar.Value = hScrollBar.Maximum - hScrollBar.LargeChange + 1;
                 Assert.Equal(container.Width, control.ScrollPosition.X + control.MapSize.Width);
 
+                // A resize keeps the horizontal bar at its end, against its own range.
+                hScrollBar.Maximum = 200;
+                hScrollBar.Value = hScrollBar.Maximum - hScrollBar.LargeChange + 1;
+                control.Size = new Size(401, 300);
+                Application.DoEvents();
+                Assert.Equal(hScrollBar.Maximum - hScrollBar.LargeChange, hScrollBar.Value);
+
                 control.MapSize = new Size(200, 200);
                 control.Size = new Size(400, 301);
                 Application.DoEvents();
