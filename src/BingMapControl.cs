@@ -969,14 +969,13 @@ namespace Service.Mapping.Lib {
                 vScrollBarPanel.Visible = browserExceedsContainerVertically;
 
                 if (browserExceedsContainerHorizontally) {
-                    var temp = hScrollBarPanel.Width;
-                    var hScrollBarWidth = temp;
+                    var hScrollBarWidth = hScrollBarPanel.Width;
                     if (browserExceedsContainerVertically) {
                         var verticalBarWidth =
                             vScrollBar.Width;
                         // When both bars are shown, the horizontal bar is shortened by the
                         // vertical bar's width so the two do not overlap in the corner.
-                        hScrollBarWidth = temp - verticalBarWidth;
+                        hScrollBarWidth -= verticalBarWidth;
                     }
                     hScrollBar.Width = hScrollBarWidth;
                 }
